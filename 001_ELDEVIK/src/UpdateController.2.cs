@@ -5,7 +5,7 @@ namespace ELDEVIK
     /// <summary>
     /// The State Machine for Single Cable Utilities
     /// </summary>
-    public class UpdateController : UpdateModel
+    public partial class UpdateController
     {
 		/// <summary>
 		/// Volatile so a state written on one thread is seen by another without a lock; no other
@@ -13,19 +13,13 @@ namespace ELDEVIK
 		/// </summary>
 		private volatile UpdateStates _CurrentState;
 
-        public override UpdateStates CurrentState
+        public UpdateStates CurrentState
         {
             get { return _CurrentState; }
             set { _CurrentState = value; }
         }
 
-		public UpdateController(Options theOptions)
-			: base(theOptions)
-		{ 
-		
-		}
-
-        public override void ClearCurrentState()
+        public void ClearCurrentState()
         {
             _CurrentState = UpdateStates.Disconnected;
         }
@@ -34,12 +28,25 @@ namespace ELDEVIK
         {
             if (SetState(UpdateStates.Updating))
             {
-                Message("Updating Scanner Firmware:");
+                Log("Updating Scanner Firmware:");
             }
             else
             {
-                Message("Unable to Perform Firmware Update");
+                Log("Unable to Perform Firmware Update");
             }
+        }
+
+        /// <summary>
+        /// Updating is entered only from Connected, as UpdateModel.UpdateScanner requires.
+        /// </summary>
+        bool SetState(UpdateStates state)
+        {
+            if (state == UpdateStates.Updating && _CurrentState != UpdateStates.Connected)
+            {
+                return false;
+            }
+            _CurrentState = state;
+            return true;
         }
 
         public void SetError(string message)
@@ -47,7 +54,7 @@ namespace ELDEVIK
             // Set directly rather than through SetState, so the error state is entered whatever
             // the current state.
             _CurrentState = UpdateStates.Error;
-            Message("Error Condition, " + message);
+            Log("Error Condition, " + message);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace ELDEVIK {
     /// Wraps UpdateModel, blocks until an update finishes, and reads scanner details from the PRF
     /// statistics file.
     /// </summary>
-    public class UpdateController {
+    public partial class UpdateController {
         public event UpdateModel.StatusMessage Log;
         bool FinishedUpdate;
         int FinishCode = -1;
@@ -188,6 +188,7 @@ namespace ELDEVIK {
         }
 
         private void ScannerModel_Notification(UpdateStates state) {
+            _CurrentState = state;
             string s = string.Format("Scanner Model State Change: {0}", state);
             Log(s);
         }

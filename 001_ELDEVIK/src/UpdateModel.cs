@@ -30,6 +30,21 @@ namespace ELDEVIK {
         OPOSScannerClass Scanner;
         UpdateStates State;
 
+        public UpdateModel(Options options) {
+            FinishedUpdate += UpdateModel_FinishedUpdate;
+            Notification += UpdateModel_Notification;
+            Message += UpdateModel_Message;
+
+            // The scanner's profile, written by ConnectToScanner and the status handler.
+            OposKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OLEforRetail\ServiceOPOS\Scanner\" + options.ScannerName, true);
+
+            Scanner = new OPOSScannerClass();
+            Scanner.ErrorEvent += Scanner_ErrorEvent;
+            Scanner.DirectIOEvent += Scanner_DirectIOEvent;
+            Scanner.DataEvent += Scanner_DataEvent;
+            Scanner.StatusUpdateEvent += Scanner_StatusUpdateEvent;
+        }
+
         private void UpdateModel_FinishedUpdate(int finish_code) {
         }
 

@@ -7,6 +7,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Drawing.Design;
 using System.Text.RegularExpressions;
+using OPERegistry = DordeDor.IHRegistry;
 
 
 

@@ -202,6 +202,14 @@ namespace DordeDor
             return success;
         }
 
+        /// <summary>
+        /// The last key name of a key path: "HKEY_LOCAL_MACHINE\Software\X\Scanner" gives "Scanner".
+        /// </summary>
+        public static string RegSubKeyGet(string keyPath)
+        {
+            return keyPath.Substring(keyPath.LastIndexOf('\\') + 1);
+        }
+
         public static bool RegistryStringCopy(string source, string dest)
         {
             string val = RegStringGet(source, null);
