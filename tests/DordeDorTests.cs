@@ -17,7 +17,8 @@ namespace Tests
     /// </summary>
     public class DordeDorTests : IDisposable
     {
-        const string Velrara = @"HKEY_LOCAL_MACHINE\Software\VELRARA\";
+        const string VelraraKey = @"HKEY_LOCAL_MACHINE\Software\VELRARA";
+        const string Velrara = VelraraKey + @"\";
         readonly string Folder = Path.Combine(Path.GetTempPath(), "dordedor-" + Guid.NewGuid().ToString("N")) + "/";
 
         public DordeDorTests()
@@ -25,7 +26,7 @@ namespace Tests
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("PATH", EldevikTests.Root + "stubs:" + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("REGSVR32_LIST", Folder + "regsvr32.list");
-            Registry.SetValue(Velrara.TrimEnd('\\'), "OPOSInstallerLog", Folder + "installer.log");
+            Registry.SetValue(VelraraKey, "OPOSInstallerLog", Folder + "installer.log");
             Registry.SetValue(Velrara + "DalveLin", "AppFolder", "/opt/velrara/");
             Registry.SetValue(Velrara + "DalveLin", "ControlObjects", Folder + "old/OPOSScanner.ocx");
             Registry.SetValue(Velrara + "DalveLin", "ValmeVel", "0");
@@ -65,7 +66,7 @@ namespace Tests
 
         static object Stash(string name)
         {
-            return Registry.GetValue(Velrara.TrimEnd('\\'), name, null);
+            return Registry.GetValue(VelraraKey, name, null);
         }
 
         string Log()
@@ -141,15 +142,15 @@ namespace Tests
         [Fact]
         public void UninstallUnregistersOrReregistersAndDeletesTheStash()
         {
-            Registry.SetValue(Velrara.TrimEnd('\\'), "COStash", "/opt/velrara/Controls");
-            Registry.SetValue(Velrara.TrimEnd('\\'), "UseStash", "1");
+            Registry.SetValue(VelraraKey, "COStash", "/opt/velrara/Controls");
+            Registry.SetValue(VelraraKey, "UseStash", "1");
             Hosted().Uninstall(new Hashtable());
             Assert.Equal(Sorted(Each("unregister", "/opt/velrara/Controls/")), Registrations(4));
             Assert.Null(Stash("COStash"));
             Assert.Null(Stash("UseStash"));
 
-            Registry.SetValue(Velrara.TrimEnd('\\'), "COStash", Folder + "old");
-            Registry.SetValue(Velrara.TrimEnd('\\'), "UseStash", "0");
+            Registry.SetValue(VelraraKey, "COStash", Folder + "old");
+            Registry.SetValue(VelraraKey, "UseStash", "0");
             Hosted().Uninstall(new Hashtable());
             Assert.Equal(Sorted(Each("register", Folder + "old/").Concat(Each("unregister", "/opt/velrara/Controls/"))), Registrations(8));
             Assert.Contains("-- Uninstalling -- ", Log());

@@ -24,31 +24,31 @@ namespace ScannerSetup
             Set(SERVICE_KEY, "StatsFile", stats);
             Set(@"HARDWARE\DEVICEMAP\SERIALCOMM", @"\Device\Serial2", "COM3");
 
-            Set(PROFILES_KEY + "usbscanner", "AbstractDevice", "USBScanner");
-            Set(PROFILES_KEY + "usbscanner", "DisableOnReleaseAndClose", "1");
-            File.WriteAllLines(stats + "usbscanner.device", new[] {
-                "TopModelNumber = 9521-0000",
-                "ApplicationROM = APP-0100",
-                "ApplicationRevisionLevel = 0100",
-                "ConfigurationFileID = CFG-0100",
-                "FirmwareType = S37" });
-
-            Set(PROFILES_KEY + "serialscanner", "AbstractDevice", SERIAL_DEVICE);
-            Set(PROFILES_KEY + "serialscanner", "DisableOnReleaseAndClose", "1");
+            ScannerAdd(stats, "usbscanner", "USBScanner", "9521-0000", "S37");
+            ScannerAdd(stats, "serialscanner", SERIAL_DEVICE, "8423-0000", "DAT");
             Set(PROFILES_KEY + "serialscanner", "Port", "COM3");
             Set(PROFILES_KEY + "serialscanner", "BaudRate", "9600");
             Set(PROFILES_KEY + "serialscanner", "Parity", "Odd");
             Set(PROFILES_KEY + "serialscanner", "DataBits", "7");
             Set(PROFILES_KEY + "serialscanner", "StopBits", "1");
-            File.WriteAllLines(stats + "serialscanner.device", new[] {
-                "TopModelNumber = 8423-0000",
-                "ApplicationROM = APP-0100",
-                "ApplicationRevisionLevel = 0100",
-                "ConfigurationFileID = CFG-0100",
-                "FirmwareType = DAT" });
 
             Console.WriteLine("OPOS stand-in set up; statistics folder " + stats);
             return 0;
+        }
+
+        /// <summary>
+        /// A scanner's profile and its starting state at level 0100, taking one firmware type.
+        /// </summary>
+        static void ScannerAdd(string stats, string name, string abstractDevice, string model, string firmwareType)
+        {
+            Set(PROFILES_KEY + name, "AbstractDevice", abstractDevice);
+            Set(PROFILES_KEY + name, "DisableOnReleaseAndClose", "1");
+            File.WriteAllLines(stats + name + ".device", new[] {
+                "TopModelNumber = " + model,
+                "ApplicationROM = APP-0100",
+                "ApplicationRevisionLevel = 0100",
+                "ConfigurationFileID = CFG-0100",
+                "FirmwareType = " + firmwareType });
         }
 
         static void Set(string key, string name, string value)
