@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Configuration.Install;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using DordeDor;
 using Microsoft.Win32;
 using Xunit;
@@ -74,15 +73,9 @@ namespace Tests
             return File.ReadAllText(Folder + "installer.log");
         }
 
-        /// <summary>
-        /// regsvr32 is started without a wait, so the lines are waited for.
-        /// </summary>
-        string[] Registrations(int count)
+        string[] Registrations()
         {
-            string list = Folder + "regsvr32.list";
-            for (int tries = 0; tries < 100 && (!File.Exists(list) || File.ReadAllLines(list).Length < count); tries++)
-                Thread.Sleep(100);
-            return Sorted(File.ReadAllLines(list));
+            return Sorted(File.ReadAllLines(Folder + "regsvr32.list"));
         }
 
         static string[] Sorted(IEnumerable<string> lines)
@@ -135,7 +128,7 @@ namespace Tests
         {
             InstallAndCommit();
 
-            Assert.Equal(Sorted(Each("register", Folder + "old/")), Registrations(4));
+            Assert.Equal(Sorted(Each("register", Folder + "old/")), Registrations());
             Assert.Contains("regsvr32.exe /s \"" + Folder + "old/OPOSScale.ocx\"", Log());
         }
 
@@ -145,14 +138,14 @@ namespace Tests
             Registry.SetValue(VelraraKey, "COStash", "/opt/velrara/Controls");
             Registry.SetValue(VelraraKey, "UseStash", "1");
             Hosted().Uninstall(new Hashtable());
-            Assert.Equal(Sorted(Each("unregister", "/opt/velrara/Controls/")), Registrations(4));
+            Assert.Equal(Sorted(Each("unregister", "/opt/velrara/Controls/")), Registrations());
             Assert.Null(Stash("COStash"));
             Assert.Null(Stash("UseStash"));
 
             Registry.SetValue(VelraraKey, "COStash", Folder + "old");
             Registry.SetValue(VelraraKey, "UseStash", "0");
             Hosted().Uninstall(new Hashtable());
-            Assert.Equal(Sorted(Each("register", Folder + "old/").Concat(Each("unregister", "/opt/velrara/Controls/"))), Registrations(8));
+            Assert.Equal(Sorted(Each("register", Folder + "old/").Concat(Each("unregister", "/opt/velrara/Controls/"))), Registrations());
             Assert.Contains("-- Uninstalling -- ", Log());
         }
 

@@ -77,6 +77,8 @@ namespace Tests
             Assert.Equal(-2, unknown.Code);
             Assert.Contains("Option 'bogus' is unknown.", unknown.Output);
             Assert.Contains("--stopbits", unknown.Output);
+
+            Assert.Contains("--stopbits", new ELDEVIK.Options { Help = true }.GetUsage());
         }
 
         [Fact]

@@ -75,6 +75,17 @@ namespace Tests
 
             Opexml.PropertyGridPopulate(Maps + "Scale.xml", ref Grid);
             Assert.Equal("Scale", Row("Scale.Capacity").Category);
+
+            // An element without a field is skipped and ends at its own closing tag.
+            string[] elements = { "text", "combo", "comport", "folder" };
+            string group = "<group key=\"HKEY_LOCAL_MACHINE\\SOFTWARE\\VELRARA\\Example\\Scale\" group=\"";
+            string map = Path.GetTempFileName();
+            File.WriteAllText(map, "<map>" + string.Concat(elements.Select(e => group + "No" + e + "\"><" + e + "><name>Capacity</name></" + e + "></group>"
+                + group + "After" + e + "\"><text><name>Capacity</name><field>Capacity</field></text></group>")) + "</map>");
+            Opexml.PropertyGridPopulate(map, ref Grid);
+            File.Delete(map);
+            foreach (string e in elements)
+                Assert.Equal("15", Row("After" + e + ".Capacity")?.GetValue(Grid.SelectedObject));
         }
 
         [Fact]

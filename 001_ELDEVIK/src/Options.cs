@@ -79,6 +79,8 @@ namespace ELDEVIK
             string rslt = "";
             if (Help)
             {
+                // The option rows come from this class's [Option] attributes.
+                help.AddOptions(new Parser().ParseArguments<Options>(new string[0]));
                 rslt += help.ToString();
             }
             if (ShowFilters)
@@ -305,6 +307,7 @@ namespace ELDEVIK
                 {
                     bld.AppendLine(name);
                 }
+                keySelf.Close();
 
             }
             catch (Exception e)
@@ -373,9 +376,11 @@ namespace ELDEVIK
                             if (key.GetValue(valueName).ToString().CompareTo(comport) == 0)
                             {
                                 _ComPort = value;
+                                key.Close();
                                 return;
                             }
                         }
+                        key.Close();
                     }
                     m_errmsgs.Add("Unable to validate comport : " + value);
                 }
@@ -499,6 +504,7 @@ namespace ELDEVIK
                 // The comparison is against upper-case strings, matching the ToUpper call above.
                 rslt = (abstractDevice == "817614FD_C918_4060_9767_CC92B6CF5C43") || // Old Serial Device ID
                        (abstractDevice == "2D226B97_3A6A_4C97_8AF8_B1B716C8AA2E"); // Newer Serial Device ID
+                theScannerKey.Close();
             }
             return rslt;
         }

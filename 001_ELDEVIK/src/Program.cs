@@ -147,10 +147,16 @@ namespace ELDEVIK
 			
 			Log("Start: " + DateTime.Now.ToLongDateString());
 			
-			int rslt = BeginUpdateProcedure(options);
-
-			// Restore runs after the update whatever the result code is.
-			regSaver.Restore();
+			int rslt;
+			try
+			{
+				rslt = BeginUpdateProcedure(options);
+			}
+			finally
+			{
+				// Restore runs after the update whatever the result code is, and when it throws.
+				regSaver.Restore();
+			}
 
 			Log("Finish: " + DateTime.Now.ToLongDateString());
 			Log("");
@@ -291,6 +297,10 @@ namespace ELDEVIK
                                     Log("Scanner updated successfully.");
                                     rslt = (int)OPOS_Constants.OPOS_SUCCESS;
                                 }
+                            }
+                            else
+                            {   // Updated, but the scanner did not come back
+                                rslt = -4;
                             }
                         }
                         else

@@ -501,7 +501,7 @@ namespace OPOSProperties
                     } // End Switch
 
                 // In case we're finished our XML.
-                if (newProperty != null)
+                if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "text")
                     break;
 
                 } // End while
@@ -658,7 +658,7 @@ namespace OPOSProperties
                     } // End Switch
 
                 // In case we're finished our XML.
-                if (newProperty != null)
+                if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "combo")
                     break;
 
                 } // End while
@@ -909,7 +909,7 @@ namespace OPOSProperties
                     } // End Switch
 
                 // In case we're finished our XML.
-                if (newProperty != null)
+                if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "comport")
                     break;
 
                 } // End while
@@ -1045,7 +1045,7 @@ namespace OPOSProperties
                     } // End Switch
 
                 // In case we're finished our XML.
-                if (newProperty != null)
+                if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "folder")
                     break;
 
                 } // End while

@@ -186,8 +186,7 @@ namespace DordeDor
                             using (RegistryKey k = key.OpenSubKey(keyPath, true))
                             {
                                 // if the key to delete is there, then recursively delete it.
-                                if (k.OpenSubKey(keyName) != null)
-                                    k.DeleteSubKeyTree(keyName);
+                                k.DeleteSubKeyTree(keyName, false);
                                 // Also true when the subkey was already absent.
                                 success = true;
                             }

@@ -136,9 +136,9 @@ namespace DordeDor
                 // Upon uninstall, manual unregister if we were going to use the bundled folder
                 UnregisterControlObjects(CONTROL_OBJECTS_FOLDER);
             }
-            else
+            else if (CONTROL_OBJECTS_FOLDER != string.Empty)
             {
-                // Re-registering from the previously used folder
+                // Re-registering from the previously used folder, if there was one
                 ReregisterControlObjects(CONTROL_OBJECTS_FOLDER);
             }
 
@@ -183,13 +183,14 @@ namespace DordeDor
             Log(pinfo.FileName + " " + args);
             try
             {
-                // The process is not waited on, so registration may still be running when this
-                // method returns, and its exit code is never checked.
-                Process.Start(pinfo);
-                // True only means the process started, not that registration succeeded.
-                success = true;
+                // Waited on, so registration is finished when this method returns.
+                using (Process process = Process.Start(pinfo))
+                {
+                    process.WaitForExit();
+                    success = process.ExitCode == 0;
+                }
             }
-            catch {  }
+            catch (Exception e) { Log(e.Message); }
             return success;
         }
 
