@@ -220,7 +220,7 @@ namespace ELDEVIK
         private static Dictionary<string, string> LoadShortModelNumbers()
         {
             // Several short codes map to the same model name, so the values are not unique.
-            Dictionary<string, string> rslt = new Dictionary<string, string>()
+            return new Dictionary<string, string>()
         {
 			{ "952", "9500 SS" },
         	{ "953", "9500 SS" },
@@ -253,7 +253,6 @@ namespace ELDEVIK
 			{ "942", "9400i SS" },
 			{ "946", "9400i SS" }
 		};
-            return rslt;
         }
 
         [Option('r', "short", HelpText = "Use Short Model Names. ***The short model numbers must be quoted on the command line***")]

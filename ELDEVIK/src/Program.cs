@@ -49,8 +49,7 @@ namespace ELDEVIK
                 if (parsed == null)
                 {
                     var help = HelpText.AutoBuild(result, h => HelpText.DefaultParsingErrorsHandler(result, h), e => e, verbsIndex: false, maxDisplayWidth: 80);
-                    string output = help.ToString();
-                    Log(output);
+                    Log(help.ToString());
                     return -2;
                 }
 				// Replaces the placeholder options so later code sees the parsed values.
@@ -231,7 +230,6 @@ namespace ELDEVIK
                 key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OLEforRetail\ServiceOPOS");
                 // A missing key or value throws here and the empty name is returned from the
                 // catch.
-                string[] subkeyNames = key.GetValueNames();
                 string opossvc = key.GetValue("ServiceOPOS").ToString();
                 key.Close();
                 key = null;
@@ -272,8 +270,7 @@ namespace ELDEVIK
                         //Give the Device sufficient time to reset itself
                         if (delay > 0)
                         {
-                            string str = string.Format("Waiting for {0} seconds for scanner to reset and come back online.", delay);
-                            Log(str);
+                            Log(string.Format("Waiting for {0} seconds for scanner to reset and come back online.", delay));
                             // Delay is in seconds; 60 gives 60000 ms of blocking wait.
                             Thread.Sleep(delay * 1000);
                         }
@@ -472,7 +469,7 @@ namespace ELDEVIK
 		{
 			DateTime dt = DateTime.Now;
 			// Example output: "2024:01:05 09:03:07:042 " with a trailing space before the message.
-			string ret = string.Format("{0}:{1}:{2} {3}:{4}:{5}:{6} ",
+			return string.Format("{0}:{1}:{2} {3}:{4}:{5}:{6} ",
 					dt.Year.ToString("D4"),
 					dt.Month.ToString("D2"),
 					dt.Day.ToString("D2"),
@@ -481,7 +478,6 @@ namespace ELDEVIK
 					dt.Second.ToString("D2"),
 					dt.Millisecond.ToString("D3")
 					);
-			return ret;
 		}
 
 		static void Log(string s)

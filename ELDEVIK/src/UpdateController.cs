@@ -3,6 +3,7 @@ using Microsoft.Win32;
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
+using OPOSCONSTANTSLib;
 
 namespace ELDEVIK {
     /// <summary>
@@ -34,8 +35,8 @@ namespace ELDEVIK {
         /// unchanged.
         /// </summary>
         void ScannerModel_FinishedUpdate(int finish_code) {
-            if (finish_code == 2200)
-                FinishCode = 0; // let success response to be consistent with OPOS_SUCCESS
+            if (finish_code == (int)OPOS_Constants.OPOS_SUE_UF_COMPLETE)
+                FinishCode = (int)OPOS_Constants.OPOS_SUCCESS; // let success response to be consistent with OPOS_SUCCESS
             else
                 FinishCode = finish_code;
             FinishedUpdate = true;
@@ -120,8 +121,7 @@ namespace ELDEVIK {
             bool ret = false;
 
             if (PRFNamedValues.ContainsKey("ApplicationRevisionLevel")) {
-                string rev;
-                rev = PRFNamedValues["ApplicationRevisionLevel"];
+                string rev = PRFNamedValues["ApplicationRevisionLevel"];
                 int rev_num = 0;
                 if (int.TryParse(rev, out rev_num)) {
                     ret = rev_num < o.ECLevel;
@@ -189,8 +189,7 @@ namespace ELDEVIK {
 
         private void ScannerModel_Notification(UpdateStates state) {
             _CurrentState = state;
-            string s = string.Format("Scanner Model State Change: {0}", state);
-            Log(s);
+            Log(string.Format("Scanner Model State Change: {0}", state));
         }
 
         private void ScannerModel_Message(string message) {
@@ -208,12 +207,11 @@ namespace ELDEVIK {
             RegistryKey regKey = null;
             try {
                 regKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\OLEforRetail\\ServiceOPOS");
-                var names = regKey.GetValueNames();
-                string servicke_opos_key = regKey.GetValue("ServiceOPOS").ToString();
+                string service_opos_key = regKey.GetValue("ServiceOPOS").ToString();
                 regKey.Close();
                 regKey = null;
 
-                regKey = Registry.LocalMachine.OpenSubKey(servicke_opos_key);
+                regKey = Registry.LocalMachine.OpenSubKey(service_opos_key);
                 string stats_file = regKey.GetValue("StatsFile").ToString();
 
                 string[] lines = File.ReadAllLines(stats_file + scanner_name + ".PRF");

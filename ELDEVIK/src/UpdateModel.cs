@@ -287,12 +287,11 @@ namespace ELDEVIK {
 
             var zeroToOne = (float)(delta / 100d);
 
-            var progressWidth = (int)((float)width * zeroToOne);
-            var s2 = (int)(100 * zeroToOne);
+            var progressWidth = (int)(width * zeroToOne);
+            var percent = (int)(100 * zeroToOne);
             string bar = new string('#', progressWidth);
             string rest = new string(' ', width - progressWidth);
-            string s = string.Format("\r{0,4}% [{1}{2}]", s2, bar, rest);
-            Console.Write(s);
+            Console.Write(string.Format("\r{0,4}% [{1}{2}]", percent, bar, rest));
         }
 
         private void UpdateModel_Notification(UpdateStates state) {
