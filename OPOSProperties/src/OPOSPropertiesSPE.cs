@@ -24,13 +24,13 @@ namespace OPOSProperties
 		public object Value
 		{
 			set	{ _value = value; }
-			get	{ return (object) _value; }
+			get	{ return _value; }
 		}
 
 		public object Editor
 		{
 			set { _editor = value;}
-			get { return (object)_editor;}
+			get { return _editor;}
 		}
 
 		/// <summary>
@@ -39,7 +39,7 @@ namespace OPOSProperties
 		/// </summary>
 		public virtual void fromString(string value)
 		{
-			_value = (object)value;
+			_value = value;
 		}
 
 		public virtual string toString()
@@ -63,17 +63,17 @@ namespace OPOSProperties
 
 		public object Value{
 			set	{ _value = value; }
-			get	{ return (object) _value; }
+			get	{ return _value; }
 		}
 
 		public object Editor{
 			set { _editor = value;}
-			get { return (object)_editor;}
+			get { return _editor;}
 		}
 
 		public virtual void fromString ( string value)
 		{
-			_value = (object)value;
+			_value = value;
 		}
 
 		public virtual string toString()

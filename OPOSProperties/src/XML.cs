@@ -7,7 +7,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Drawing.Design;
 using System.Text.RegularExpressions;
-using OPERegistry = DordeDor.IHRegistry;
+using DordeDor;
 
 
 
@@ -232,7 +232,7 @@ namespace OPOSProperties
                                                // If we couldn't get a group name from the <group>
                                                // element, then get it from the OS/2 System Ini File.
                                                if( group == null )
-                                                   group = OPERegistry.RegSubKeyGet( m_key );
+                                                   group = IHRegistry.RegSubKeyGet( m_key );
                                                }
 
                                            }
@@ -442,7 +442,7 @@ namespace OPOSProperties
                                 string key = m_key + @"\" + field;
 
                                 // Get the current value from the OS/2 Registry.
-                                value = OPERegistry.RegStringGet(key, "");
+                                value = IHRegistry.RegStringGet(key, "");
 
                                 // Take each <group> element's <key>
                                 // and combine with the <group> element's
@@ -514,9 +514,7 @@ namespace OPOSProperties
         /// </summary>
         static bool IsValidTextPropertyName(string name)
             {
-            bool isValid = (name == "name" || name == "value" || name == "desc" || name == "field");
-
-            return isValid;
+            return name == "name" || name == "value" || name == "desc" || name == "field";
             }
 
 
@@ -596,7 +594,7 @@ namespace OPOSProperties
 
                                 // This is the stored value. It is compared with the text before
                                 // the '|' of each option.
-                                string value = OPERegistry.RegStringGet(key, "");
+                                string value = IHRegistry.RegStringGet(key, "");
 
                                 // Needs to initialize here in order to grab a default value
                                 // before we actually have a value.
@@ -670,9 +668,7 @@ namespace OPOSProperties
         /// </summary>
         static bool IsValidComboPropertyName(string name)
             {
-            bool isValid = (name == "name" || name == "default" || name == "desc" || name == "field");
-
-            return isValid;
+            return name == "name" || name == "default" || name == "desc" || name == "field";
             }
 
         /// <summary>
@@ -817,7 +813,7 @@ namespace OPOSProperties
                                 {
                                 string key = m_key + @"\" + field;
 
-                                string value = OPERegistry.RegStringGet(key, "");
+                                string value = IHRegistry.RegStringGet(key, "");
 
                                 // Processing done within this method, but placed after the
                                 // reader encounters this element.
@@ -864,7 +860,7 @@ namespace OPOSProperties
                                         // sorted port is written to the registry while the file is
                                         // being loaded.
                                         defaultvalue = portnames[0];
-                                        OPERegistry.RegStringSet(key, defaultvalue);
+                                        IHRegistry.RegStringSet(key, defaultvalue);
                                         } // End defaultvalue == ""
 
                                     } // End Portnames Length > 0
@@ -987,7 +983,7 @@ namespace OPOSProperties
                                 string key = m_key + @"\" + field;
 
                                 // Get the current value from the OS/2 Registry.
-                                value = OPERegistry.RegStringGet(key, "");
+                                value = IHRegistry.RegStringGet(key, "");
 
                                 // Take each <group> element's <key>
                                 // and combine with the <group> element's
@@ -1057,9 +1053,7 @@ namespace OPOSProperties
         /// </summary>
         static bool IsValidFolderPropertyName(string name)
             {
-            bool isValid = (name == "name" || name == "value" || name == "desc" || name == "field");
-
-            return isValid;
+            return name == "name" || name == "value" || name == "desc" || name == "field";
             }
 
         /// <summary>
@@ -1170,12 +1164,12 @@ namespace OPOSProperties
         /// the buffer. The combined debug buffer therefore keeps only the first file's declaration.
         /// Without debugging, nothing is removed.
         /// </summary>
-        private bool IsRejectedXmlVersionStatement(string xmlStatment)
+        private bool IsRejectedXmlVersionStatement(string xmlStatement)
             {
             bool statementIsRejectedVersion = false;
 
             if( m_debugXmlFolder != string.Empty && !(m_debugXmlBuffer == string.Empty) )
-                statementIsRejectedVersion = xmlStatment.Contains( "<?xml" );
+                statementIsRejectedVersion = xmlStatement.Contains( "<?xml" );
 
             return statementIsRejectedVersion;
             }
