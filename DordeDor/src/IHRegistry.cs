@@ -191,9 +191,8 @@ namespace DordeDor
                                 success = true;
                             }
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
-                            string s = e.Message;
                         }
                     }
                 }

@@ -42,7 +42,7 @@ namespace DordeDor
             // Saved so that Commit, which runs in a separate call, knows which mode was used.
             stateSaver["Reinstalling"] = reinstalling ? "1" : "0";
 
-            string ControlObjectsFolder = "";
+            string controlObjectsFolder = "";
             bool useVelraraControlObjects = false;
             // AppFolder is assumed to end with a backslash; without it the result would be
             // "...AppFolderControls".
@@ -54,10 +54,10 @@ namespace DordeDor
             {
                 // During re-install we must determine the current Control Objects registration state in order to
                 // retain the same state after the re-install is complete
-                ControlObjectsFolder = ActiveControlObjectsFolder();
+                controlObjectsFolder = ActiveControlObjectsFolder();
                 // A substring test, so any folder path that contains the bundled path counts as
                 // bundled.
-                useVelraraControlObjects = ControlObjectsFolder.Contains(bundledControlObjectsFolder);
+                useVelraraControlObjects = controlObjectsFolder.Contains(bundledControlObjectsFolder);
             }
             else
             {
@@ -67,22 +67,22 @@ namespace DordeDor
                 Log("Previous ControlObjects <" + previousCOFilePath + ">");
                 // "N/A" and empty both mean no previous registration, leaving the folder empty so
                 // Commit registers nothing.
-                ControlObjectsFolder = (previousCOFilePath == "N/A" || previousCOFilePath == "") ? "" : Path.GetDirectoryName(previousCOFilePath);
-                Log("Previous ControlObjectsFolder <" + ControlObjectsFolder + ">");
+                controlObjectsFolder = (previousCOFilePath == "N/A" || previousCOFilePath == "") ? "" : Path.GetDirectoryName(previousCOFilePath);
+                Log("Previous ControlObjectsFolder <" + controlObjectsFolder + ">");
                 // Any nonzero integer selects the bundled components; a missing or non-numeric
                 // value means false.
-                useVelraraControlObjects = (IHRegistry.RegIntGet(VELRARA_KEY + @"ValmeVel", 0) == 0) ? false : true;
+                useVelraraControlObjects = IHRegistry.RegIntGet(VELRARA_KEY + @"ValmeVel", 0) != 0;
 
                 // If the bundled Control Objects are preferred, use their location.
                 if (useVelraraControlObjects)
-                    ControlObjectsFolder = bundledControlObjectsFolder;
+                    controlObjectsFolder = bundledControlObjectsFolder;
             }
 
-            Log("ControlObjectsFolder <" + ControlObjectsFolder + ">");
+            Log("ControlObjectsFolder <" + controlObjectsFolder + ">");
             Log("Using Velrara Control Objects : " + (useVelraraControlObjects ? "true" : "false"));
             // These stash values are what Commit and Uninstall read back; the uninstall log path
             // depends on them surviving between runs.
-            IHRegistry.RegStringSet(CO_STASH_KEY, ControlObjectsFolder);
+            IHRegistry.RegStringSet(CO_STASH_KEY, controlObjectsFolder);
             IHRegistry.RegStringSet(USE_STASH_KEY, useVelraraControlObjects ? "1" : "0");
 
             base.Install(stateSaver);
@@ -123,23 +123,22 @@ namespace DordeDor
         public override void Uninstall(IDictionary savedState)
         {
             base.Uninstall(savedState); 
-            string prefix = "-- Uninstalling -- ";
             LogPathInit();
-            Log(prefix + DateTime.Now.ToString());
+            Log("-- Uninstalling -- " + DateTime.Now.ToString());
 
-            string CONTROL_OBJECTS_FOLDER = IHRegistry.RegStringGet(CO_STASH_KEY, "");
+            string controlObjectsFolder = IHRegistry.RegStringGet(CO_STASH_KEY, "");
             // Defaults to "1" when the stash is missing, so a missing record leads to
             // unregistering.
-            bool UseVelraraControlObjects = IHRegistry.RegStringGet(USE_STASH_KEY, "1") == "1";
-            if (UseVelraraControlObjects)
+            bool useVelraraControlObjects = IHRegistry.RegStringGet(USE_STASH_KEY, "1") == "1";
+            if (useVelraraControlObjects)
             {
                 // Upon uninstall, manual unregister if we were going to use the bundled folder
-                UnregisterControlObjects(CONTROL_OBJECTS_FOLDER);
+                UnregisterControlObjects(controlObjectsFolder);
             }
-            else if (CONTROL_OBJECTS_FOLDER != string.Empty)
+            else if (controlObjectsFolder != string.Empty)
             {
                 // Re-registering from the previously used folder, if there was one
-                ReregisterControlObjects(CONTROL_OBJECTS_FOLDER);
+                ReregisterControlObjects(controlObjectsFolder);
             }
 
             // Clean up registry entries
